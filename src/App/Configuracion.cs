@@ -47,7 +47,7 @@ public static class Configuracion
     /// pidiera otra con actualizaciones.txt.
     /// </summary>
     public static Uri? Actualizaciones(Uri servidor) =>
-        Leer("actualizaciones.txt") is { } propia ? propia : new Uri(servidor, "/descargas/escritorio/");
+        Leer("actualizaciones.txt") ?? new Uri(servidor, "/descargas/escritorio/");
 
     public static void GuardarServidor(Uri servidor)
     {
