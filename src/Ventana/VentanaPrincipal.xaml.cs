@@ -127,7 +127,7 @@ public partial class VentanaPrincipal : Window
             var entorno = await CoreWebView2Environment.CreateAsync(
                 browserExecutableFolder: null,
                 userDataFolder: Configuracion.CarpetaNavegador,
-                options: new CoreWebView2EnvironmentOptions(null, null, null) { Language = "es" });
+                options: new CoreWebView2EnvironmentOptions { Language = "es" });
             await Web.EnsureCoreWebView2Async(entorno);
         }
         catch (WebView2RuntimeNotFoundException)
